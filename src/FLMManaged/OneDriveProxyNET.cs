@@ -53,15 +53,15 @@ public class OneDriveProxyNET
 
         var cachePath = Path.Combine(settingsPath, "OneDrive");
 
-        // The token cache is attached asynchronously, so tokenCache is null until this
-        // continuation has run.
+        // The token cache is attached before the constructor returns, so that LoadAuth finds the
+        // stored account.
         MsalCacheHelper.CreateAsync(
-                new StorageCreationPropertiesBuilder("msal_token_cache", cachePath, clientId).Build()).ContinueWith(
+                new StorageCreationPropertiesBuilder("msal_token_cache", cachePath, clientId).WithLinuxUnprotectedFile().Build()).ContinueWith(
                     cache =>
                     {
                         tokenCache = cache.Result;
                         tokenCache.RegisterCache(auth.UserTokenCache);
-                    });
+                    }).Wait();
 
         // Each Graph request reads this.token when it is sent, so a refreshed token applies to
         // every later request.

@@ -81,6 +81,7 @@ public class GDriveProxyNET {
                 {
                     HttpClientInitializer = credential.Result,
                     ApplicationName = "FL Studio Mobile",
+                    BaseUri = System.Environment.GetEnvironmentVariable("GDRIVE_BASE_URI"),
                 };
 
                 this.service = new DriveService(serviceInitializer);

@@ -13,6 +13,25 @@ public static class SignInStandIn
     public const string AccessToken = "stand-in-access-token";
 
     /// <summary>
+    /// The token response that the Google client's FileDataStore keeps in settings/GDrive, fresh,
+    /// so that it is used with no call to the token server.
+    /// </summary>
+    public static void WriteGoogle(string settingsPath)
+    {
+        var tokenPath = Path.Combine(settingsPath, "GDrive");
+        Directory.CreateDirectory(tokenPath);
+        File.WriteAllText(Path.Combine(tokenPath, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + Environment.UserName), new JsonObject
+        {
+            ["access_token"] = AccessToken,
+            ["token_type"] = "Bearer",
+            ["expires_in"] = 3600,
+            ["refresh_token"] = "stand-in-refresh-token",
+            ["Issued"] = DateTime.Now.ToString("o"),
+            ["IssuedUtc"] = DateTime.UtcNow.ToString("o"),
+        }.ToJsonString());
+    }
+
+    /// <summary>
     /// The token cache that MSAL keeps in settings/OneDrive/msal_token_cache, in MSAL's JSON
     /// format, holding a fresh access token for the app's client id and scopes.
     /// </summary>

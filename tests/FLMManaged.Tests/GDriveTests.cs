@@ -35,13 +35,6 @@ public class GDriveTests : IDisposable
         return proxy;
     }
 
-    private string LocalFile(string content)
-    {
-        var path = Path.Combine(settings, Guid.NewGuid().ToString());
-        File.WriteAllText(path, content);
-        return path;
-    }
-
     private static string Md5(string content)
     {
         return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(content))).ToLower();
@@ -61,7 +54,7 @@ public class GDriveTests : IDisposable
         var dir = proxy.CreateDir("Songs", "root");
         foreach (var name in new[] { "a.flm", "b.flm", "c.flm" })
         {
-            Assert.Equal(Md5(name), proxy.UploadFile(name, dir.id, LocalFile(name)).checksum);
+            Assert.Equal(Md5(name), proxy.UploadFile(name, dir.id, OneDriveTests.LocalFile(settings, name)).checksum);
         }
 
         var listed = proxy.GetFiles($"'{dir.id}' in parents");
@@ -76,9 +69,9 @@ public class GDriveTests : IDisposable
     public void UpdateKeepsTheIdAndDownloadGivesTheNewContent()
     {
         var proxy = SignedIn();
-        var file = proxy.UploadFile("a.flm", "root", LocalFile("old"));
+        var file = proxy.UploadFile("a.flm", "root", OneDriveTests.LocalFile(settings, "old"));
 
-        var updated = proxy.UpdateFile(file.id, LocalFile("new"));
+        var updated = proxy.UpdateFile(file.id, OneDriveTests.LocalFile(settings, "new"));
         Assert.Equal(file.id, updated.id);
         Assert.Equal(Md5("new"), updated.checksum);
 
@@ -91,7 +84,7 @@ public class GDriveTests : IDisposable
     public void DeleteTrashesOrRemoves()
     {
         var proxy = SignedIn();
-        var file = proxy.UploadFile("a.flm", "root", LocalFile("a"));
+        var file = proxy.UploadFile("a.flm", "root", OneDriveTests.LocalFile(settings, "a"));
 
         Assert.True(proxy.Delete(file.id, true));
         Assert.True(Assert.Single(proxy.GetFiles("'root' in parents")).deleted);

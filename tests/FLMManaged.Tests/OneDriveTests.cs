@@ -42,9 +42,9 @@ public class OneDriveTests
         return proxy;
     }
 
-    private string LocalFile(string content)
+    internal static string LocalFile(string folder, string content)
     {
-        var path = Path.Combine(settings, Guid.NewGuid().ToString());
+        var path = Path.Combine(folder, Guid.NewGuid().ToString());
         File.WriteAllText(path, content);
         return path;
     }
@@ -67,8 +67,8 @@ public class OneDriveTests
         var proxy = SignedIn();
         var appFolder = proxy.GetFiles("").Single(f => f.path == @"\");
         var songs = proxy.CreateDir("Songs", appFolder.id);
-        var a = proxy.UploadFile("a b.flm", songs.id, LocalFile("a"));
-        proxy.UploadFile("c.flm", songs.id, LocalFile("c"));
+        var a = proxy.UploadFile("a b.flm", songs.id, LocalFile(settings, "a"));
+        proxy.UploadFile("c.flm", songs.id, LocalFile(settings, "c"));
 
         Assert.True(songs.isDir);
         Assert.Equal(Sha1("a"), a.checksum);
@@ -84,9 +84,9 @@ public class OneDriveTests
     {
         var proxy = SignedIn();
         var appFolder = proxy.GetFiles("").Single(f => f.path == @"\");
-        var file = proxy.UploadFile("a.flm", appFolder.id, LocalFile("old"));
+        var file = proxy.UploadFile("a.flm", appFolder.id, LocalFile(settings, "old"));
 
-        var updated = proxy.UpdateFile(file.id, LocalFile("new"));
+        var updated = proxy.UpdateFile(file.id, LocalFile(settings, "new"));
         Assert.Equal(file.id, updated.id);
         Assert.Equal(Sha1("new"), updated.checksum);
 

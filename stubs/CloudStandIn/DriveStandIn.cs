@@ -75,17 +75,17 @@ public class DriveStandIn
         app.MapGet("/generate_204", () => Results.StatusCode(204));
         app.MapGet("/oauth2/v2/userinfo", () => Results.Json(new { email = SignInStandIn.Email }));
         app.MapGet("/files", (string q, string pageToken) => List(q, pageToken));
-        app.MapPost("/files", async (HttpRequest request) => Create(new DriveFile(), await Read(request), null));
+        app.MapPost("/files", async (HttpRequest request) => Save(new DriveFile(), await Read(request), null));
         app.MapPatch("/files/{id}", async (string id, HttpRequest request) =>
-            files.TryGetValue(id, out var file) ? Create(file, await Read(request), null) : NotFound(id));
+            files.TryGetValue(id, out var file) ? Save(file, await Read(request), null) : NotFound(id));
         app.MapDelete("/files/{id}", (string id) => files.Remove(id) ? Results.NoContent() : NotFound(id));
         app.MapGet("/files/{id}", (string id, string alt) =>
             !files.TryGetValue(id, out var file) ? NotFound(id)
             : alt == "media" ? Results.Bytes(file.Content) : Results.Json(Json(file)));
         app.MapPost("/upload/drive/v3/files", async (HttpRequest request) =>
-            Create(new DriveFile { MimeType = request.Headers["X-Upload-Content-Type"] }, await Read(request), request));
+            Save(new DriveFile { MimeType = request.Headers["X-Upload-Content-Type"] }, await Read(request), request));
         app.MapPatch("/upload/drive/v3/files/{id}", async (string id, HttpRequest request) =>
-            files.TryGetValue(id, out var file) ? Create(file, await Read(request), request) : NotFound(id));
+            files.TryGetValue(id, out var file) ? Save(file, await Read(request), request) : NotFound(id));
         app.MapPut("/upload/sessions/{session}", async (string session, HttpRequest request) =>
         {
             if (!uploads.TryGetValue(session, out var upload))
@@ -102,7 +102,7 @@ public class DriveStandIn
             }
             uploads.Remove(session);
             upload.file.Content = upload.content.ToArray();
-            return Create(upload.file, new JsonObject(), null);
+            return Save(upload.file, new JsonObject(), null);
         });
     }
 
@@ -121,7 +121,7 @@ public class DriveStandIn
     /// Applies the metadata and stores the file. With an upload request, the file is stored only
     /// when its content has come through the session that this answers with.
     /// </summary>
-    private IResult Create(DriveFile file, JsonNode metadata, HttpRequest upload)
+    private IResult Save(DriveFile file, JsonNode metadata, HttpRequest upload)
     {
         file.Name = (string)metadata["name"] ?? file.Name;
         file.MimeType = (string)metadata["mimeType"] ?? file.MimeType ?? "application/octet-stream";

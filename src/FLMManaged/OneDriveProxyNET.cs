@@ -317,8 +317,16 @@ public class OneDriveProxyNET
         // Escaping keeps spaces and reserved characters inside the name, e.g. "a b.flm" becomes
         // "a%20b.flm".
         string filepath = Uri.EscapeDataString(name);
-        var uploadSession = this.service.Me.Drive.Items[parentId].ItemWithPath(filepath).CreateUploadSession().Request().PostAsync().Result;
-        return UploadFile(uploadSession, localPath);
+        try
+        {
+            var uploadSession = this.service.Me.Drive.Items[parentId].ItemWithPath(filepath).CreateUploadSession().Request().PostAsync().Result;
+            return UploadFile(uploadSession, localPath);
+        }
+        catch (System.Exception e)
+        {
+            SaveError(e.Message);
+        }
+        return null;
     }
 
     public OneDriveFile UpdateFile(string id, string localPath)
@@ -328,8 +336,16 @@ public class OneDriveProxyNET
         }
 
         // An upload session on an existing id replaces that item's content and keeps its id.
-        var uploadSession = this.service.Me.Drive.Items[id].CreateUploadSession().Request().PostAsync().Result;
-        return UploadFile(uploadSession, localPath);
+        try
+        {
+            var uploadSession = this.service.Me.Drive.Items[id].CreateUploadSession().Request().PostAsync().Result;
+            return UploadFile(uploadSession, localPath);
+        }
+        catch (System.Exception e)
+        {
+            SaveError(e.Message);
+        }
+        return null;
     }
 
     public bool DownloadFile(string id, string localPath)
@@ -344,7 +360,7 @@ public class OneDriveProxyNET
             // localPath.
             using (var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write))
             {
-                var stream = this.service.Me.Drive.Items[id].Content.Request().GetAsync().Result;
+                using var stream = this.service.Me.Drive.Items[id].Content.Request().GetAsync().Result;
                 // Copies in 4096-byte blocks until Read returns 0.
                 byte[] buffer = new byte[4096];
                 int count;
@@ -368,9 +384,17 @@ public class OneDriveProxyNET
             return false;
         }
 
-        var delete = this.service.Me.Drive.Items[id].Request();
-        delete.DeleteAsync().Wait();
-        return true;
+        try
+        {
+            var delete = this.service.Me.Drive.Items[id].Request();
+            delete.DeleteAsync().Wait();
+            return true;
+        }
+        catch (System.Exception e)
+        {
+            SaveError(e.Message);
+        }
+        return false;
     }
 
     /// <summary>

@@ -118,6 +118,16 @@ public class OneDriveTests
     }
 
     [Fact]
+    public void UploadUpdateAndDeleteOnAnUnknownIdFailWithAMessage()
+    {
+        var proxy = SignedIn();
+        Assert.Null(proxy.UploadFile("a.flm", "no-such-id", LocalFile(settings, "a")));
+        Assert.Null(proxy.UpdateFile("no-such-id", LocalFile(settings, "a")));
+        Assert.False(proxy.Delete("no-such-id", false));
+        Assert.Equal(3, proxy.GetLogErrors().Length);
+    }
+
+    [Fact]
     public void SignOutLeavesTheNextStartSignedOut()
     {
         var proxy = SignedIn();

@@ -39,10 +39,10 @@ public class GDriveProxyNET {
     /// <summary>
     /// Signs in at construction only if a token response from an earlier session is stored on disk.
     /// </summary>
-    public GDriveProxyNET(string _settingsPath)
+    public GDriveProxyNET(string settingsPath)
     {
         // Tokens live in a "GDrive" folder under the settings path.
-        authTokenPath = Path.Combine(_settingsPath, "GDrive");
+        authTokenPath = Path.Combine(settingsPath, "GDrive");
         try
         {
             var di = new DirectoryInfo(authTokenPath);

@@ -230,15 +230,12 @@ public class GDriveProxyNET {
             var request = this.service.Files.Get(id);
             request.Fields = kFields;
 
-            bool ret = false;
             // FileMode.Create truncates any existing file, so a failed download can leave a
             // partial or empty file behind.
             using (var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write))
             {
-                ret = request.DownloadWithStatus(fileStream).Status == DownloadStatus.Completed;
+                return request.DownloadWithStatus(fileStream).Status == DownloadStatus.Completed;
             }
-
-            return ret;
         }
         catch
         {

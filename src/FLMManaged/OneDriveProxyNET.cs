@@ -277,8 +277,7 @@ public class OneDriveProxyNET
 
         try
         {
-            var ret = new OneDriveFile(this.service.Me.Drive.Items[parentId].Children.Request().AddAsync(driveItem).Result);
-            return ret;
+            return new OneDriveFile(this.service.Me.Drive.Items[parentId].Children.Request().AddAsync(driveItem).Result);
         }
         catch (System.Exception e)
         {
@@ -386,8 +385,7 @@ public class OneDriveProxyNET
 
         try
         {
-            var delete = this.service.Me.Drive.Items[id].Request();
-            delete.DeleteAsync().Wait();
+            this.service.Me.Drive.Items[id].Request().DeleteAsync().Wait();
             return true;
         }
         catch (System.Exception e)
